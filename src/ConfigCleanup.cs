@@ -1,5 +1,6 @@
 namespace InfinityStones;
 
+using System;
 using BepInEx.Configuration;
 
 /// <summary>

@@ -1,5 +1,6 @@
 namespace InfinityStones;
 
+using System;
 using REPOLib.Modules;
 using UnityEngine;
 
@@ -16,6 +17,7 @@ internal static class Content {
     internal static PrefabRef? SpaceStonePrefab { get; private set; }
     internal static PrefabRef? SpaceShellPrefab { get; private set; }
     internal static Sound?     PowerBeamSound { get; private set; }
+    internal static SemiLaser? PowerBeamEffect { get; private set; }
     /// <summary>
     /// Only the space stone is swapped for its shell, and only when the shell is enabled. If the
     /// shell was never registered, the loose stone is used.
@@ -40,6 +42,8 @@ internal static class Content {
         // missing.
         if (laser && laser.TryGetComponent(out ItemGunLaser? laserGun))
             PowerBeamSound = laserGun.soundInitialCrack;
+        // The beam copies the laser gun's own effect; without one it draws its plain line.
+        if (laser) PowerBeamEffect = laser.GetComponentInChildren<SemiLaser>(true);
 
         GameObject templates = new("Infinity Stones prefab templates");
         // Copies parented under this inactive object stay inactive in the hierarchy, so their

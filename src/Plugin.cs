@@ -117,7 +117,7 @@ namespace InfinityStones {
             // While the wheel uses the input, insert and cast are skipped for this frame.
             if (stoneWheel.Handle(gauntlet, FindKey(ModSettings.Current.WheelKey.Value))) return;
             if (IsPressed(ModSettings.Current.InsertKey.Value)) gauntlet.RequestInsert(Gauntlet.FindNearbyStone(gauntlet));
-            else if (SemiFunc.InputDown(InputKey.Dash)) gauntlet.RequestCast();
+            else if (SemiFunc.InputDown(InputKey.Interact)) gauntlet.RequestCast();
         }
         [HarmonyPatch(typeof(InputManager), nameof(InputManager.ExpressionWheelInputAllowed))]
         [HarmonyPostfix]
