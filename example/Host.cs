@@ -56,7 +56,7 @@ public sealed partial class Host
             case "help": output.WriteLine(Help); return true;
             case "wait": Frames((int)Math.Ceiling(Number(a[0]) / FrameSeconds)); return true;
             case "frame": Frames(a.Length > 0 ? int.Parse(a[0]) : 1); return true;
-            case "config": SetConfig(a[0], string.Join(' ', a[1..])); return true;
+            case "config": SetConfig(string.Join(' ', a[..^1]), a[^1]); return true;
             case "patches":
                 foreach (var method in HarmonyLib.Harmony.GetAllPatchedMethods().OrderBy(m => m.DeclaringType?.Name + m.Name))
                     output.WriteLine($"patched {method.DeclaringType?.Name}.{method.Name} by {string.Join(", ", HarmonyLib.Harmony.GetPatchInfo(method).Owners)}");

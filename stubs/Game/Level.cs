@@ -11,6 +11,7 @@ public class Level : ScriptableObject
     public string NarrativeName;
     public List<PrefabRef> ModulesNormal = new List<PrefabRef>();
     public List<PrefabRef> ModulesDeadEnd = new List<PrefabRef>();
+    public List<PrefabRef> ModulesExtraction = new List<PrefabRef>();
     public List<LevelValuables> ValuablePresets = new List<LevelValuables>();
 }
 
@@ -42,7 +43,8 @@ public class LevelGenerator : MonoBehaviour
     public bool PlanModule(Vector3 _position, Quaternion _rotation, Module.Type _type)
     {
         if (!Level) return false;
-        List<PrefabRef> modules = _type == Module.Type.DeadEnd ? Level.ModulesDeadEnd : Level.ModulesNormal;
+        List<PrefabRef> modules = _type == Module.Type.DeadEnd ? Level.ModulesDeadEnd
+            : _type == Module.Type.Extraction ? Level.ModulesExtraction : Level.ModulesNormal;
         List<PrefabRef> usable = modules.FindAll(module => module != null && module.IsValid());
         if (usable.Count == 0) return false;
         moduleSpawns.Add(new ModuleSpawn
@@ -53,6 +55,12 @@ public class LevelGenerator : MonoBehaviour
             type = _type,
         });
         return true;
+    }
+
+    /// <summary>The planned modules, in the order planned.</summary>
+    internal IEnumerable<(PrefabRef Prefab, Vector3 Position, Quaternion Rotation)> PlannedModules()
+    {
+        foreach (ModuleSpawn spawn in moduleSpawns) yield return (spawn.prefab, spawn.position, spawn.rotation);
     }
 
     /// <summary>Generation is done: the level is marked generated and the game runs.</summary>
@@ -66,7 +74,7 @@ public class LevelGenerator : MonoBehaviour
 
 public class Module : MonoBehaviour
 {
-    public enum Type { Normal, DeadEnd }
+    public enum Type { Normal, Passage, DeadEnd, Extraction }
 
     public enum Status { Intermediate }
 
