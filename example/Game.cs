@@ -34,6 +34,7 @@ public sealed partial class Host
           impact <id> [value]       an impact on an object, costing that much value (default 500)
           hurt <id> <amount>        hurt a player or an enemy
           complete                  complete every extraction point
+          remove <object>           the game removes an object (e.g. remove Extraction)
           photosensitivity on|off   the game's photosensitivity setting
           value <id> <amount>       set a listed shop item's price (in thousands) as the game would
           as <n> <command>          run a command as player n on that player's client
@@ -68,7 +69,7 @@ public sealed partial class Host
             case "move": Move(LocalPlayer(), Position(a, 0)); Frames(1); return true;
             case "look": Look(Position(a, 0)); Frames(1); return true;
             case "grab":
-                output.WriteLine(LocalPlayer().physGrabber.Grab(Find(a[0]).GetComponent<PhysGrabObject>()) ? "Grabbed." : "Cannot grab that.");
+                output.WriteLine(LocalPlayer().physGrabber.Grab(Find(string.Join(' ', a)).GetComponent<PhysGrabObject>()) ? "Grabbed." : "Cannot grab that.");
                 Frames(1);
                 return true;
             case "drop": LocalPlayer().physGrabber.Release(); Frames(1); return true;
@@ -78,14 +79,15 @@ public sealed partial class Host
             case "mouse": mouseDelta = new Vector2(Number(a[0]), Number(a[1])); Frames(1); return true;
             case "interact": inputs.Add(InputKey.Interact); Frames(1); return true;
             case "impact":
-                Find(a[0]).GetComponent<PhysGrabObjectImpactDetector>().Break(a.Length > 1 ? Number(a[1]) : 500f,
-                    Find(a[0]).transform.position, 1, false);
+                bool lost = a.Length > 1 && float.TryParse(a[^1], NumberStyles.Float, CultureInfo.InvariantCulture, out _);
+                GameObject hit = Find(string.Join(' ', lost ? a[..^1] : a));
+                hit.GetComponent<PhysGrabObjectImpactDetector>().Break(lost ? Number(a[^1]) : 500f, hit.transform.position, 1, false);
                 Frames(1);
                 return true;
             case "hurt":
-                GameObject target = Find(a[0]);
-                if (target.TryGetComponent(out EnemyHealth enemy)) enemy.Hurt(int.Parse(a[1]), Vector3.forward);
-                else target.GetComponent<PlayerHealth>().Hurt(int.Parse(a[1]), false);
+                GameObject target = Find(string.Join(' ', a[..^1]));
+                if (target.TryGetComponent(out EnemyHealth enemy)) enemy.Hurt(int.Parse(a[^1]), Vector3.forward);
+                else target.GetComponent<PlayerHealth>().Hurt(int.Parse(a[^1]), false);
                 Frames(1);
                 return true;
             case "complete":
@@ -93,8 +95,9 @@ public sealed partial class Host
                     point.StateSet(ExtractionPoint.State.Complete);
                 Frames(1);
                 return true;
+            case "remove": Object.Destroy(Find(string.Join(' ', a))); Frames(1); return true;
             case "photosensitivity": SemiFunc.PhotosensitivityEnabled = a[0] == "on"; Frames(1); return true;
-            case "value": ShopValue(Find(a[0]).GetComponent<ItemAttributes>()) = int.Parse(a[1]); Frames(1); return true;
+            case "value": ShopValue(Find(string.Join(' ', a[..^1])).GetComponent<ItemAttributes>()) = int.Parse(a[^1]); Frames(1); return true;
             case "as":
                 Photon.Realtime.Player player = PhotonNetwork.PlayerList[int.Parse(a[0]) - 1];
                 PhotonNetwork.RunAs(player, () => Execute(string.Join(' ', a[1..])));
@@ -179,6 +182,10 @@ public sealed partial class Host
         if (go.TryGetComponent(out EnemyHealth enemy)) text += $" health {enemy.health}" + (EnemyDead(enemy) ? " (dead)" : "");
         if (go.TryGetComponent(out Enemy e) && e.freezeTimer > 0f) text += $" frozen {e.freezeTimer:0.#} s";
         if (go.TryGetComponent(out PlayerAvatar avatar) && avatar.concealTimer > 0f) text += $" concealed {avatar.concealTimer:0.#} s";
+        if (go.TryGetComponent(out InfinityStones.Gauntlet gauntlet))
+            text += " lit sockets: " + string.Join(", ", Sockets(gauntlet).Select((socket, n) => (socket, n))
+                .Where(s => s.socket.sharedMaterial == Lit(gauntlet)[s.n] && s.socket.transform.IsChildOf(go.transform))
+                .Select(s => InfinityStones.Gauntlet.AbilityName(s.n)).DefaultIfEmpty("none"));
         if (go.TryGetComponent(out PhysGrabObjectImpactDetector impacts) && impacts.impactProtectionTimer > 0f)
             text += $" protected {impacts.impactProtectionTimer:0.#} s";
         return text;
@@ -193,11 +200,21 @@ public sealed partial class Host
     }
 
     private int popupsShown, devicePlays, beamPlays;
+    private static readonly AccessTools.FieldRef<InfinityStones.Gauntlet, MeshRenderer[]> Sockets =
+        AccessTools.FieldRefAccess<InfinityStones.Gauntlet, MeshRenderer[]>("sockets");
+    private static readonly AccessTools.FieldRef<InfinityStones.Gauntlet, Material[]> Lit =
+        AccessTools.FieldRefAccess<InfinityStones.Gauntlet, Material[]>("installedMaterials");
+    private readonly Dictionary<InfinityStones.StonePulse, string> pulses = new();
 
     // What the frame made heard or seen besides the screen: value-lost popups and sounds.
     private void AfterFrame()
     {
         Keyboard.current.NextFrame();
+        if (MissionUI.instance is { } mission)
+        {
+            foreach (string text in mission.focusTextsShown) output.WriteLine($"[focus] {text}");
+            mission.focusTextsShown.Clear();
+        }
         if (WorldSpaceUIParent.instance is { } ui)
         {
             if (ui.valueLostCreated.Count < popupsShown) popupsShown = 0;
@@ -209,6 +226,18 @@ public sealed partial class Host
             devicePlays = device.timesPlayed;
             output.WriteLine($"[sound] device at {Format(device.lastPlayedPosition)}");
         }
+        foreach (var pulse in Object.FindObjectsByType<InfinityStones.StonePulse>(FindObjectsSortMode.InstanceID))
+            if (!pulses.ContainsKey(pulse))
+            {
+                Light light = pulse.GetComponentInChildren<Light>();
+                pulses[pulse] = pulse.name;
+                output.WriteLine($"[effect] {pulse.name} at {Format(pulse.transform.position)}" + (light ? $", light {ColorUtility.ToHtmlStringRGB(light.color)}" : ", no light"));
+            }
+        foreach (var gone in pulses.Where(p => !p.Key).ToList())
+        {
+            pulses.Remove(gone.Key);
+            output.WriteLine($"[effect] {gone.Value} ended");
+        }
         if (InfinityStones.Content.PowerBeamSound is { } beam && beam.timesPlayed != beamPlays)
         {
             beamPlays = beam.timesPlayed;
@@ -218,10 +247,10 @@ public sealed partial class Host
 
     private IEnumerable<(string Place, string Text)> Screen()
     {
-        yield return ("focus", MissionUI.instance ? MissionUI.instance.focusText : "");
         PlayerAvatar player = SemiFunc.PlayerAvatarLocal();
         PhysGrabObject held = player ? InfinityStones.InfinityStonesPlugin.HeldObject(player) : null;
         yield return ("prompt", held && held.TryGetComponent(out ItemAttributes attributes) ? Prompt(attributes) ?? "" : "");
+        yield return ("expression wheel", InputManager.instance && !InputManager.instance.expressionWheelAllowed ? "blocked" : "");
         yield return ("gui", string.Join(" | ", GUI.Drawn.Select(d => d.Text.Replace("\n", " "))));
     }
 }

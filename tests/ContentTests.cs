@@ -25,9 +25,9 @@ public sealed class ContentTests : IDisposable
             "value Gauntlet 95", "config Gauntlet.Price 200000", "list Gauntlet");
         string[] gauntlet = Listing.Lines(output, "Item Infinity Gauntlet");
         // The first small shelf stands at x -1; 100,000 is 25,000 base value × 4 in the shop: $100K.
-        Assert.Equal("1 Item Infinity Gauntlet at (-1, 1, 4) price $100K", gauntlet[0]);
+        Assert.Equal("1 Item Infinity Gauntlet at (-1, 1, 4) price $100K lit sockets: none", gauntlet[0]);
         // Repriced to $200K, keeping the $5K taken off it since.
-        Assert.Equal("1 Item Infinity Gauntlet at (-1, 1, 4) price $195K", gauntlet[1]);
+        Assert.Equal("1 Item Infinity Gauntlet at (-1, 1, 4) price $195K lit sockets: none", gauntlet[1]);
     }
 
     [Fact]

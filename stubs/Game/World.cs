@@ -357,6 +357,7 @@ public static class GameWorld
         {
             case global::Module.Type.Extraction:
                 GameObject point = Part(module.transform, "Extraction Point", Vector3.zero);
+                point.AddComponent<PhotonView>();
                 point.AddComponent<ExtractionPoint>().button = Part(point.transform, "Extraction button", new Vector3(2f, 1f, 0f));
                 Volume(module, ValuableVolume.Type.Small, new Vector3(-4f, 0.05f, 4f));
                 break;
