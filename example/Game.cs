@@ -24,8 +24,10 @@ public sealed partial class Host
           shop                      load and generate the shop
           spawn <name> [x y z]      spawn a registered item (a purchase arriving) or valuable, in front of the player
           list [filter]             list objects: id, name, position, value, health
-          move <x y z>              put the local player there
+          move <x y z>              put the local player there (~ or ~d: its own coordinate, plus d)
+          move <object>             put the local player 1 m before the object
           look <x y z>              aim the player's camera at that point
+          fall <x y z>              the player falls or jumps there, passing the points between
           grab <id> / drop          take hold of an object / let go
           press <key>               a key goes down for one frame (e.g. press G)
           hold <key> / up <key>     a key goes down and stays down / comes up
@@ -66,8 +68,28 @@ public sealed partial class Host
             case "shop": Load(GameWorld.Shop); return true;
             case "spawn": Spawn(a); return true;
             case "list": List(a.Length > 0 ? string.Join(' ', a) : null); return true;
-            case "move": Move(LocalPlayer(), Position(a, 0)); Frames(1); return true;
+            case "move":
+                // Coordinates, each may be ~ or ~d for the player's own plus d, or an object to stand 1 m before.
+                Vector3 here = LocalPlayer().transform.position;
+                Move(LocalPlayer(), a.Length == 3 && a.All(w => w.StartsWith('~') || float.TryParse(w, NumberStyles.Float, CultureInfo.InvariantCulture, out _))
+                    ? new Vector3(Coordinate(a[0], here.x), Coordinate(a[1], here.y), Coordinate(a[2], here.z))
+                    : Find(string.Join(' ', a)).transform.position + Vector3.forward);
+                Frames(1);
+                return true;
             case "look": Look(Position(a, 0)); Frames(1); return true;
+            case "fall":
+                // A fall or a jump: the player passes through the points between here and there.
+                PlayerAvatar faller = LocalPlayer();
+                Vector3 from = faller.transform.position, to = Position(a, 0);
+                for (int step = 1; step <= 10; step++)
+                {
+                    Vector3 next = Vector3.Lerp(from, to, step / 10f);
+                    Move(faller, next);
+                    Frames(1);
+                    // The fall ends where the game takes the player elsewhere.
+                    if ((faller.transform.position - next).sqrMagnitude > 0.01f) break;
+                }
+                return true;
             case "grab":
                 output.WriteLine(LocalPlayer().physGrabber.Grab(Find(string.Join(' ', a)).GetComponent<PhysGrabObject>()) ? "Grabbed." : "Cannot grab that.");
                 Frames(1);
@@ -113,6 +135,8 @@ public sealed partial class Host
         Frames(1);
     }
 
+    private static float Coordinate(string word, float own) =>
+        word.StartsWith('~') ? own + (word.Length > 1 ? Number(word[1..]) : 0f) : Number(word);
     private static Key KeyOf(string name) => Enum.Parse<Key>(name, true);
     private static Vector3 Position(string[] a, int at) => new(Number(a[at]), Number(a[at + 1]), Number(a[at + 2]));
     private static string Format(Vector3 v) => string.Format(CultureInfo.InvariantCulture, "({0:0.##}, {1:0.##}, {2:0.##})", v.x, v.y, v.z);

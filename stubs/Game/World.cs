@@ -45,7 +45,8 @@ public static class GameWorld
             level.NarrativeName = name;
             level.ModulesNormal.AddRange(new[] { room, hall });
             level.ModulesExtraction.Add(extraction);
-            level.ModulesDeadEnd.Add(deadEnd);
+            // The Arctic has no dead ends.
+            if (name != "Arctic") level.ModulesDeadEnd.Add(deadEnd);
             level.ValuablePresets.Add(presets);
             return level;
         }).ToList();
