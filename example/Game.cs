@@ -39,6 +39,7 @@ public sealed partial class Host
           remove <object>           the game removes an object (e.g. remove Extraction)
           photosensitivity on|off   the game's photosensitivity setting
           value <id> <amount>       set a listed shop item's price (in thousands) as the game would
+          rpc <target> <object> <method> [args]  send an RPC (target: master, others or all) as a client's code would
           as <n> <command>          run a command as player n on that player's client
           quit                      end
         """;
@@ -66,7 +67,8 @@ public sealed partial class Host
                 Load(level);
                 return true;
             case "shop": Load(GameWorld.Shop); return true;
-            case "spawn": Spawn(a); return true;
+            // The game spawns network objects on the host.
+            case "spawn": PhotonNetwork.RunAs(PhotonNetwork.MasterClient ?? PhotonNetwork.LocalPlayer, () => Spawn(a)); return true;
             case "list": List(a.Length > 0 ? string.Join(' ', a) : null); return true;
             case "move":
                 // Coordinates, each may be ~ or ~d for the player's own plus d, or an object to stand 1 m before.
@@ -120,6 +122,12 @@ public sealed partial class Host
             case "remove": Object.Destroy(Find(string.Join(' ', a))); Frames(1); return true;
             case "photosensitivity": SemiFunc.PhotosensitivityEnabled = a[0] == "on"; Frames(1); return true;
             case "value": ShopValue(Find(string.Join(' ', a[..^1])).GetComponent<ItemAttributes>()) = int.Parse(a[^1]); Frames(1); return true;
+            case "rpc":
+                // rpc <master|others|all> <object> <method> [arguments]: the call a client's code (or a
+                // modified client) sends; the arguments are read by the method's parameter types.
+                Send(a[0], Find(a[1]).GetComponent<PhotonView>(), a[2], a[3..]);
+                Frames(1);
+                return true;
             case "as":
                 Photon.Realtime.Player player = PhotonNetwork.PlayerList[int.Parse(a[0]) - 1];
                 PhotonNetwork.RunAs(player, () => Execute(string.Join(' ', a[1..])));
@@ -128,12 +136,34 @@ public sealed partial class Host
         }
     }
 
+    private static void Send(string target, PhotonView view, string method, string[] words)
+    {
+        var rpc = view.GetComponents<MonoBehaviour>().SelectMany(c => c.GetType().GetMethods(
+                System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic))
+            .FirstOrDefault(m => m.Name == method && m.IsDefined(typeof(PunRPC), false)) ?? throw new ArgumentException($"no RPC {method}");
+        var arguments = new List<object>();
+        int at = 0;
+        foreach (var parameter in rpc.GetParameters().Where(p => p.ParameterType != typeof(PhotonMessageInfo)))
+        {
+            Type type = parameter.ParameterType;
+            if (type == typeof(Vector3)) { arguments.Add(Position(words, at)); at += 3; }
+            // A whole number may name an object: its view id.
+            else if (type == typeof(int) && !int.TryParse(words[at], out _)) arguments.Add(Find(words[at++]).GetComponent<PhotonView>().ViewID);
+            else arguments.Add(Convert.ChangeType(words[at++], type, CultureInfo.InvariantCulture));
+        }
+        view.RPC(method, Enum.Parse<RpcTarget>(target switch { "master" => "MasterClient", _ => target }, true), arguments.ToArray());
+    }
+
     private void Load(Level level)
     {
         if (!RunManager.instance) throw new InvalidOperationException("no run has started");
         GameWorld.LoadLevel(level);
         Frames(1);
     }
+
+    // What another player's client shows is marked with that player.
+    private static string Client(Photon.Realtime.Player player) =>
+        player == null || player == PhotonNetwork.MasterClient ? "" : $"player {player.ActorNumber} ";
 
     private static float Coordinate(string word, float own) =>
         word.StartsWith('~') ? own + (word.Length > 1 ? Number(word[1..]) : 0f) : Number(word);
@@ -229,6 +259,11 @@ public sealed partial class Host
     private static readonly AccessTools.FieldRef<InfinityStones.Gauntlet, Material[]> Lit =
         AccessTools.FieldRefAccess<InfinityStones.Gauntlet, Material[]>("installedMaterials");
     private readonly Dictionary<InfinityStones.StonePulse, string> pulses = new();
+    private readonly HashSet<InfinityStones.PowerBeam> beams = new();
+    private static readonly AccessTools.FieldRef<InfinityStones.PowerBeam, bool> Authority =
+        AccessTools.FieldRefAccess<InfinityStones.PowerBeam, bool>("authority");
+    private static readonly AccessTools.FieldRef<InfinityStones.PowerBeam, int> BeamDamage =
+        AccessTools.FieldRefAccess<InfinityStones.PowerBeam, int>("damage");
 
     // What the frame made heard or seen besides the screen: value-lost popups and sounds.
     private void AfterFrame()
@@ -236,13 +271,13 @@ public sealed partial class Host
         Keyboard.current.NextFrame();
         if (MissionUI.instance is { } mission)
         {
-            foreach (string text in mission.focusTextsShown) output.WriteLine($"[focus] {text}");
+            foreach (var (player, text) in mission.focusTextsShown) output.WriteLine($"[{Client(player)}focus] {text}");
             mission.focusTextsShown.Clear();
         }
         if (WorldSpaceUIParent.instance is { } ui)
         {
             if (ui.valueLostCreated.Count < popupsShown) popupsShown = 0;
-            foreach (var (position, value) in ui.valueLostCreated.Skip(popupsShown)) output.WriteLine($"[value lost] -${value} at {Format(position)}");
+            foreach (var (position, value, player) in ui.valueLostCreated.Skip(popupsShown)) output.WriteLine($"[{Client(player)}value lost] -${value} at {Format(position)}");
             popupsShown = ui.valueLostCreated.Count;
         }
         if (AssetManager.instance?.soundDeviceTurnOn is { } device && device.timesPlayed != devicePlays)
@@ -257,6 +292,10 @@ public sealed partial class Host
                 pulses[pulse] = pulse.name;
                 output.WriteLine($"[effect] {pulse.name} at {Format(pulse.transform.position)}" + (light ? $", light {ColorUtility.ToHtmlStringRGB(light.color)}" : ", no light"));
             }
+        foreach (var shown in Object.FindObjectsByType<InfinityStones.PowerBeam>(FindObjectsSortMode.InstanceID))
+            if (beams.Add(shown))
+                output.WriteLine(Authority(shown) ? $"[beam] the host's Power Stone beam, {BeamDamage(shown)} damage" : "[beam] another client's copy of the Power Stone beam, no damage");
+        if (beams.RemoveWhere(b => !b) > 0) output.WriteLine("[beam] ended");
         foreach (var gone in pulses.Where(p => !p.Key).ToList())
         {
             pulses.Remove(gone.Key);
@@ -273,8 +312,8 @@ public sealed partial class Host
     {
         PlayerAvatar player = SemiFunc.PlayerAvatarLocal();
         PhysGrabObject held = player ? InfinityStones.InfinityStonesPlugin.HeldObject(player) : null;
-        yield return ("prompt", held && held.TryGetComponent(out ItemAttributes attributes) ? Prompt(attributes) ?? "" : "");
-        yield return ("expression wheel", InputManager.instance && !InputManager.instance.expressionWheelAllowed ? "blocked" : "");
-        yield return ("gui", string.Join(" | ", GUI.Drawn.Select(d => d.Text.Replace("\n", " "))));
+        yield return (Client(PhotonNetwork.LocalPlayer) + "prompt", held && held.TryGetComponent(out ItemAttributes attributes) ? Prompt(attributes) ?? "" : "");
+        yield return (Client(PhotonNetwork.LocalPlayer) + "expression wheel", InputManager.instance && !InputManager.instance.expressionWheelAllowed ? "blocked" : "");
+        yield return (Client(PhotonNetwork.LocalPlayer) + "gui", string.Join(" | ", GUI.Drawn.Select(d => d.Text.Replace("\n", " "))));
     }
 }

@@ -64,7 +64,8 @@ public class MissionUI : MonoBehaviour
     public Color focusFlashColor;
     public float focusTextTimer;
     /// <summary>Every focus text shown, in order; the host prints and clears it.</summary>
-    public List<string> focusTextsShown = new List<string>();
+    /// <summary>Every text shown, with the player whose client showed it.</summary>
+    public List<(Photon.Realtime.Player Player, string Text)> focusTextsShown = new List<(Photon.Realtime.Player Player, string Text)>();
 
     private void Awake() => instance = this;
 
@@ -85,7 +86,7 @@ public class MissionUI : MonoBehaviour
         focusColor = _mainColor;
         focusFlashColor = _flashColor;
         focusTextTimer = _time;
-        focusTextsShown.Add(_message);
+        focusTextsShown.Add((Photon.Pun.PhotonNetwork.LocalPlayer, _message));
     }
 }
 
@@ -94,11 +95,12 @@ public class WorldSpaceUIParent : MonoBehaviour
 {
     public static WorldSpaceUIParent instance;
 
-    public List<(Vector3 position, int value)> valueLostCreated = new List<(Vector3 position, int value)>();
+    /// <summary>Every popup shown, with the player whose client showed it.</summary>
+    public List<(Vector3 position, int value, Photon.Realtime.Player player)> valueLostCreated = new List<(Vector3 position, int value, Photon.Realtime.Player player)>();
 
     private void Awake() => instance = this;
 
-    public void ValueLostCreate(Vector3 _worldPosition, int _value) => valueLostCreated.Add((_worldPosition, _value));
+    public void ValueLostCreate(Vector3 _worldPosition, int _value) => valueLostCreated.Add((_worldPosition, _value, Photon.Pun.PhotonNetwork.LocalPlayer));
 }
 
 public class AssetManager : MonoBehaviour

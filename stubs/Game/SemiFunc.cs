@@ -90,7 +90,13 @@ public static class SemiFunc
 
     public static bool NoTextInputsActive() => true;
 
-    public static Camera MainCamera() => Camera.main;
+    /// <summary>The local player's camera; Camera.main outside a level.</summary>
+    public static Camera MainCamera()
+    {
+        PlayerAvatar local = PlayerAvatarLocal();
+        Camera camera = local ? local.GetComponentInChildren<Camera>(true) : null;
+        return camera ? camera : Camera.main;
+    }
 
     public static LayerMask LayerMaskGetShouldHits() =>
         LayerMask.GetMask("Default", "PhysGrabObject", "PhysGrabObjectCart", "PhysGrabObjectHinge", "Enemy", "Player");

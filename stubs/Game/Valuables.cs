@@ -41,6 +41,9 @@ public class ValuableObject : MonoBehaviour
         dollarValueOriginal = value;
         dollarValueCurrent = value;
         dollarValueSet = true;
+        // The host tells the other players the value it set.
+        PhotonView view = GetComponent<PhotonView>();
+        if (SemiFunc.IsMultiplayer() && view && view.ViewID != 0) view.RPC("DollarValueSetRPC", RpcTarget.Others, value);
     }
 
     /// <summary>Sets the current and original value, when sent by the master (or in singleplayer).</summary>

@@ -1,7 +1,10 @@
 // Stand-in for Photon PUN (Photon.Pun, Photon.Realtime): the players of one room live in this
-// process. PhotonView.RPC runs the named [PunRPC] method here, as the receiving peer would, with
-// PhotonMessageInfo.Sender set to the sending player; while it runs, LocalPlayer is the receiving
-// player, so a call aimed at the master sees IsMasterClient true. Buffered calls are kept.
+// process and share one scene. PhotonView.RPC runs the named [PunRPC] method here, as the receiving
+// peer would, with PhotonMessageInfo.Sender set to the sending player; while it runs, LocalPlayer
+// is the receiving player, so a call aimed at the master sees IsMasterClient true. Buffered calls
+// are kept. Each client keeps its own copy of the state of a networked behaviour (one with [PunRPC]
+// methods): the fields are swapped in while code runs as that client, and such a behaviour's frame
+// messages run once for each client.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -57,6 +60,13 @@ namespace Photon.Pun
             players = Enumerable.Range(1, Math.Max(1, count)).Select(n => new Player(n)).ToArray();
             LocalPlayer = players[0];
             Buffered.Clear();
+            ClientState.Reset(LocalPlayer);
+            Engine.RunOnClients = (behaviour, message) =>
+            {
+                if (!InRoom || !ClientState.Tracked(behaviour)) return false;
+                foreach (Player player in players) RunAs(player, message);
+                return true;
+            };
         }
 
         /// <summary>Stand-in control: runs the action on that player's client.</summary>
@@ -64,14 +74,69 @@ namespace Photon.Pun
         {
             Player previous = LocalPlayer;
             LocalPlayer = player;
-            try { action(); } finally { LocalPlayer = previous; }
+            ClientState.Show(player);
+            try { action(); }
+            finally { LocalPlayer = previous; ClientState.Show(previous); }
         }
 
         public static bool AllocateViewID(PhotonView view)
         {
             view.ViewID = ++lastViewId;
             views[view.ViewID] = view;
+            ClientState.Track(view);
             return true;
+        }
+    }
+
+    /// <summary>Each client's own copy of the fields of the networked behaviours.</summary>
+    internal static class ClientState
+    {
+        private static readonly Dictionary<Type, FieldInfo[]> fieldsOf = new();
+        private static readonly List<(MonoBehaviour Behaviour, object[] Spawned, Dictionary<Player, object[]> Clients)> tracked = new();
+        private static Player shown;
+
+        internal static void Reset(Player host) { tracked.Clear(); shown = host; }
+
+        internal static bool Tracked(Behaviour behaviour) => tracked.Any(t => t.Behaviour == (object)behaviour);
+
+        private static FieldInfo[] Fields(Type type)
+        {
+            if (fieldsOf.TryGetValue(type, out FieldInfo[] fields)) return fields;
+            var found = new List<FieldInfo>();
+            for (Type t = type; t != typeof(MonoBehaviour); t = t.BaseType)
+                found.AddRange(t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly)
+                    .Where(f => !f.IsInitOnly));
+            bool networked = type.GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).Any(m => m.IsDefined(typeof(PunRPC), false));
+            return fieldsOf[type] = networked ? found.ToArray() : null;
+        }
+
+        private static object[] Read(MonoBehaviour b) => Fields(b.GetType()).Select(f => f.GetValue(b)).ToArray();
+
+        private static void Write(MonoBehaviour b, object[] values)
+        {
+            FieldInfo[] fields = Fields(b.GetType());
+            for (int i = 0; i < fields.Length; i++) fields[i].SetValue(b, values[i]);
+        }
+
+        /// <summary>A spawned object's networked behaviours: every client starts from this state.</summary>
+        internal static void Track(PhotonView view)
+        {
+            foreach (MonoBehaviour b in view.GetComponents<MonoBehaviour>())
+                if (b is not PhotonView && Fields(b.GetType()) != null && !Tracked(b))
+                    tracked.Add((b, Read(b), new Dictionary<Player, object[]>()));
+        }
+
+        /// <summary>Swaps in that player's copy of every networked behaviour's state.</summary>
+        internal static void Show(Player player)
+        {
+            if (player == null || player == shown) return;
+            tracked.RemoveAll(t => !t.Behaviour);
+            foreach (var (behaviour, spawned, clients) in tracked)
+            {
+                if (shown != null) clients[shown] = Read(behaviour);
+                Write(behaviour, clients.TryGetValue(player, out object[] state) ? state : spawned);
+            }
+            shown = player;
         }
     }
 

@@ -79,6 +79,17 @@ namespace UnityEngine
         /// <summary>Raised after each frame's OnGUI pass, before its destroys.</summary>
         public static event Action FrameDrawn;
 
+        /// <summary>
+        /// Hook for the networking stand-in: runs a frame message of a behaviour once on each client
+        /// that holds its own copy of it, and answers false for a behaviour that only this process runs.
+        /// </summary>
+        public static Func<Behaviour, Action, bool> RunOnClients;
+
+        private static void Frame(Behaviour b, string message)
+        {
+            if (RunOnClients == null || !RunOnClients(b, () => Send(b, message))) Send(b, message);
+        }
+
         internal static void Register(GameObject go) => objects.Add(go);
         internal static void Unregister(GameObject go) => objects.Remove(go);
         internal static IEnumerable<GameObject> AllObjects() => objects.ToArray().Where(o => o);
@@ -120,7 +131,7 @@ namespace UnityEngine
 
         private static void Each(string message)
         {
-            foreach (Behaviour b in Running()) if (b.isActiveAndEnabled) Send(b, message);
+            foreach (Behaviour b in Running()) if (b.isActiveAndEnabled) Frame(b, message);
         }
 
         private static void Coroutines(Coroutine.Phase phase)
@@ -136,7 +147,7 @@ namespace UnityEngine
             Time.timeAsDouble += deltaTime;
             Time.frameCount++;
             foreach (Behaviour b in Running())
-                if (!b.started && b.isActiveAndEnabled) { b.started = true; Send(b, "Start"); }
+                if (!b.started && b.isActiveAndEnabled) { b.started = true; Frame(b, "Start"); }
             Each("FixedUpdate");
             Coroutines(Coroutine.Phase.FixedUpdate);
             Each("Update");
