@@ -91,6 +91,36 @@ public sealed class ConfigCleanupTests : IDisposable
     }
 
     [Fact]
+    public void AFileThatCannotBeRemovedIsReportedAndSkipped()
+    {
+        string game = Path.Combine(root, "game");
+        string active = Write(Path.Combine(game, "BepInEx", "config", "infinitystones.cfg"), "0.7.2");
+        string locked = Write(Path.Combine(game, "BepInEx", "config", "syvetor.repo.infinitystones.cfg"), "0.6.2", legacy: true);
+        string stale = Write(Path.Combine(game, "Backup", "BepInEx", "config", "infinitystones.cfg"), "0.6.0");
+        // An immutable file cannot be deleted, even by root; where the file system has no such flag there is nothing to check.
+        if (!Chattr("+i", locked)) return;
+        try
+        {
+            var warnings = new List<string>();
+            Assert.Equal(1, ConfigCleanup.DeleteDuplicates(active, game, "", warnings.Add));
+            Assert.StartsWith($"Could not check or remove old Infinity Stones configuration at '{locked}'", Assert.Single(warnings));
+            Assert.False(File.Exists(stale));
+        }
+        finally { Chattr("-i", locked); }
+    }
+
+    private static bool Chattr(string flag, string path)
+    {
+        try
+        {
+            using var process = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("chattr", [flag, path]) { RedirectStandardError = true })!;
+            process.WaitForExit();
+            return process.ExitCode == 0;
+        }
+        catch (System.ComponentModel.Win32Exception) { return false; }
+    }
+
+    [Fact]
     public void FoldersBehindALinkAreNotSearched()
     {
         string game = Path.Combine(root, "game"), elsewhere = Path.Combine(root, "elsewhere");

@@ -22,8 +22,6 @@ public sealed class ManualLogSource
     public void LogInfo(object data) => Write("Info", data);
     public void LogWarning(object data) => Write("Warning", data);
     public void LogError(object data) => Write("Error", data);
-    public void LogMessage(object data) => Write("Message", data);
-    public void LogDebug(object data) => Write("Debug", data);
 
     private void Write(string level, object data)
     {

@@ -19,15 +19,13 @@ namespace Photon.Realtime
         public Player(int actorNumber) { ActorNumber = actorNumber; NickName = "Player " + actorNumber; }
         public int ActorNumber { get; }
         public string NickName { get; set; }
-        public bool IsMasterClient => this == Pun.PhotonNetwork.MasterClient;
-        public bool IsLocal => this == Pun.PhotonNetwork.LocalPlayer;
         public override string ToString() => NickName;
     }
 }
 
 namespace Photon.Pun
 {
-    public enum RpcTarget { All, Others, MasterClient, AllBuffered, OthersBuffered, AllViaServer, AllBufferedViaServer }
+    public enum RpcTarget { All, Others, MasterClient, AllBuffered, OthersBuffered }
 
     [AttributeUsage(AttributeTargets.Method)] public sealed class PunRPC : Attribute { }
 
@@ -47,12 +45,10 @@ namespace Photon.Pun
         public static readonly List<(PhotonView View, string Method, Player Sender, object[] Parameters)> Buffered = new();
 
         public static bool InRoom => players.Length > 1;
-        public static bool OfflineMode => !InRoom;
         public static Player LocalPlayer { get; private set; }
         public static Player MasterClient => players.FirstOrDefault();
         public static bool IsMasterClient => !InRoom || LocalPlayer == MasterClient;
         public static Player[] PlayerList => players.ToArray();
-        public static Player[] PlayerListOthers => players.Where(p => p != LocalPlayer).ToArray();
 
         /// <summary>Stand-in control: a room of this many players, the first hosting and local.</summary>
         public static void SetPlayers(int count)
@@ -149,7 +145,6 @@ namespace Photon.Pun
             set { viewId = value; if (value != 0) PhotonNetwork.views[value] = this; }
         }
         public Player Owner { get; set; }
-        public bool IsMine => Owner == null ? PhotonNetwork.IsMasterClient : Owner == PhotonNetwork.LocalPlayer;
         public object[] InstantiationData { get; set; }
         public List<Component> ObservedComponents = new();
 
@@ -159,7 +154,7 @@ namespace Photon.Pun
         public void RPC(string methodName, RpcTarget target, params object[] parameters)
         {
             Player sender = PhotonNetwork.LocalPlayer;
-            if (target is RpcTarget.AllBuffered or RpcTarget.OthersBuffered or RpcTarget.AllBufferedViaServer)
+            if (target is RpcTarget.AllBuffered or RpcTarget.OthersBuffered)
                 PhotonNetwork.Buffered.Add((this, methodName, sender, parameters));
             IEnumerable<Player> receivers = !PhotonNetwork.InRoom
                 ? target is RpcTarget.Others or RpcTarget.OthersBuffered ? Array.Empty<Player>() : new[] { sender }
@@ -187,7 +182,12 @@ namespace Photon.Pun
                 object[] arguments = parameters ?? Array.Empty<object>();
                 if (declared.Length == arguments.Length + 1 && declared[^1].ParameterType == typeof(PhotonMessageInfo))
                     arguments = arguments.Append(new PhotonMessageInfo(sender, this)).ToArray();
-                PhotonNetwork.RunAs(receiver ?? sender, () => method.Invoke(component, arguments));
+                try { PhotonNetwork.RunAs(receiver ?? sender, () => method.Invoke(component, arguments)); }
+                catch (TargetInvocationException e)
+                {
+                    // A failing call is logged on the receiving peer, which goes on.
+                    Debug.LogError($"{e.InnerException?.GetType().Name} in RPC {methodName}: {e.InnerException?.Message}");
+                }
                 return;
             }
             throw new MissingMethodException($"No [PunRPC] method {methodName} on {name}.");

@@ -64,9 +64,6 @@ namespace REPOLib.Modules
             if (reference != null) registered.Add((reference, itemAttributes));
             return reference;
         }
-
-        public static GameObject SpawnItem(Item item, Vector3 position, Quaternion rotation) =>
-            registered.Where(r => r.Item.item == item).Select(r => NetworkPrefabs.SpawnNetworkPrefab(r.Prefab, position, rotation)).FirstOrDefault();
     }
 
     public static class Valuables

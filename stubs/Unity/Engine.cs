@@ -15,9 +15,6 @@ namespace UnityEngine
         public static double timeAsDouble { get; internal set; }
         public static float deltaTime { get; internal set; } = 0.02f;
         public static float fixedDeltaTime { get; internal set; } = 0.02f;
-        public static float unscaledTime => time;
-        public static float unscaledDeltaTime => deltaTime;
-        public static float timeScale { get; set; } = 1f;
         public static int frameCount { get; internal set; }
     }
 
@@ -28,7 +25,6 @@ namespace UnityEngine
         public WaitForSeconds(float seconds) { this.seconds = seconds; }
     }
     public sealed class WaitForFixedUpdate : YieldInstruction { }
-    public sealed class WaitForEndOfFrame : YieldInstruction { }
 
     public sealed class Coroutine : YieldInstruction
     {
@@ -75,9 +71,6 @@ namespace UnityEngine
         private static readonly List<Behaviour> live = new();
         private static readonly List<(Object Target, double At)> pendingDestroys = new();
         private static readonly Dictionary<(Type, string), MethodInfo> messages = new();
-
-        /// <summary>Raised after each frame's OnGUI pass, before its destroys.</summary>
-        public static event Action FrameDrawn;
 
         /// <summary>
         /// Hook for the networking stand-in: runs a frame message of a behaviour once on each client
@@ -158,7 +151,6 @@ namespace UnityEngine
             Each("OnGUI");
             Event.current = new Event { type = EventType.Repaint };
             Each("OnGUI");
-            FrameDrawn?.Invoke();
             ApplyDestroys();
         }
 

@@ -7,7 +7,6 @@ namespace UnityEngine
 {
     public enum EventType { MouseDown, MouseUp, MouseMove, MouseDrag, KeyDown, KeyUp, ScrollWheel, Repaint, Layout }
     public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
-    public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
 
     public class Event
     {
@@ -32,21 +31,18 @@ namespace UnityEngine
         public GUIStyle() { }
         public GUIStyle(GUIStyle other)
         {
-            alignment = other.alignment; fontSize = other.fontSize; fontStyle = other.fontStyle; richText = other.richText;
-            wordWrap = other.wordWrap; normal = new GUIStyleState { textColor = other.normal.textColor, background = other.normal.background };
+            alignment = other.alignment; fontSize = other.fontSize; richText = other.richText;
+            normal = new GUIStyleState { textColor = other.normal.textColor, background = other.normal.background };
         }
         public TextAnchor alignment { get; set; }
         public int fontSize { get; set; }
-        public FontStyle fontStyle { get; set; }
         public bool richText { get; set; } = true;
-        public bool wordWrap { get; set; }
         public GUIStyleState normal { get; set; } = new();
     }
 
     public class GUISkin
     {
         public GUIStyle box { get; } = new() { alignment = TextAnchor.UpperCenter };
-        public GUIStyle label { get; } = new();
     }
 
     public static class GUI
@@ -55,17 +51,12 @@ namespace UnityEngine
         public static readonly List<(Rect Rect, string Text, Color Color)> Drawn = new();
         public static GUISkin skin { get; } = new();
         public static Color color { get; set; } = Color.white;
-        public static Color contentColor { get; set; } = Color.white;
-        public static Color backgroundColor { get; set; } = Color.white;
-        internal static void BeginFrame() { Drawn.Clear(); color = contentColor = backgroundColor = Color.white; }
+        internal static void BeginFrame() { Drawn.Clear(); color = Color.white; }
         private static void Record(Rect rect, string text, GUIStyle style)
         {
             if (Event.current?.type == EventType.Repaint) Drawn.Add((rect, text ?? "", color * (style?.normal.textColor ?? Color.white)));
         }
         public static void Box(Rect position, string text) => Record(position, text, skin.box);
         public static void Box(Rect position, string text, GUIStyle style) => Record(position, text, style);
-        public static void Label(Rect position, string text) => Record(position, text, skin.label);
-        public static void Label(Rect position, string text, GUIStyle style) => Record(position, text, style);
-        public static void DrawTexture(Rect position, Texture image) => Record(position, null, null);
     }
 }

@@ -31,20 +31,17 @@ namespace UnityEngine.InputSystem
         public IReadOnlyList<KeyControl> allKeys { get; }
         public KeyControl this[Key key] => keys[key];
         /// <summary>Stand-in control: starts a new frame; keys pressed last frame stay held.</summary>
-        public void NextFrame() { foreach (KeyControl k in keys.Values) k.wasPressedThisFrame = k.wasReleasedThisFrame = false; }
+        public void NextFrame() { foreach (KeyControl k in keys.Values) k.wasPressedThisFrame = false; }
         /// <summary>Stand-in control: the key goes down this frame and stays held.</summary>
         public void Press(Key key) { KeyControl k = keys[key]; if (!k.isPressed) k.wasPressedThisFrame = true; k.isPressed = true; }
         /// <summary>Stand-in control: the key comes up this frame.</summary>
-        public void Release(Key key) { KeyControl k = keys[key]; if (k.isPressed) k.wasReleasedThisFrame = true; k.isPressed = false; }
+        public void Release(Key key) => keys[key].isPressed = false;
     }
 
     public class Mouse
     {
         public static Mouse current { get; set; } = new();
         public Vector2Control delta { get; } = new();
-        public Vector2Control position { get; } = new();
-        public ButtonControl leftButton { get; } = new();
-        public ButtonControl rightButton { get; } = new();
     }
 }
 
@@ -54,7 +51,6 @@ namespace UnityEngine.InputSystem.Controls
     {
         public bool isPressed { get; set; }
         public bool wasPressedThisFrame { get; set; }
-        public bool wasReleasedThisFrame { get; set; }
     }
 
     public class KeyControl : ButtonControl

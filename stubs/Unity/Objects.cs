@@ -11,7 +11,6 @@ namespace UnityEngine
 {
     public enum FindObjectsSortMode { None, InstanceID }
     public enum Space { World, Self }
-    public enum HideFlags { None = 0, HideAndDontSave = 61 }
 
     [AttributeUsage(AttributeTargets.Field)] public sealed class SerializeField : Attribute { }
     [AttributeUsage(AttributeTargets.Class)]
@@ -27,7 +26,6 @@ namespace UnityEngine
         private readonly int id = ++nextId;
         internal bool destroyed;
         public string name { get; set; } = "";
-        public HideFlags hideFlags { get; set; }
         public int GetInstanceID() => id;
 
         public static implicit operator bool(Object o) => !(o is null) && !o.destroyed;
@@ -136,8 +134,6 @@ namespace UnityEngine
                 : Engine.AllObjects().Where(g => g.activeInHierarchy).SelectMany(g => g.components).OfType<T>().Where(c => c);
             return mode == FindObjectsSortMode.InstanceID ? found.OrderBy(o => o.GetInstanceID()).ToArray() : found.ToArray();
         }
-        public static T FindFirstObjectByType<T>() where T : Object => FindObjectsByType<T>(FindObjectsSortMode.InstanceID).FirstOrDefault();
-        public static T FindObjectOfType<T>() where T : Object => FindFirstObjectByType<T>();
     }
 
     public class ScriptableObject : Object
@@ -154,10 +150,6 @@ namespace UnityEngine
 
         public GameObject() : this("New Game Object") { }
         public GameObject(string name) : this(name, true) { }
-        public GameObject(string name, params Type[] componentTypes) : this(name, true)
-        {
-            foreach (Type type in componentTypes) AddComponent(type);
-        }
         private GameObject(string name, bool register)
         {
             this.name = name;
@@ -281,7 +273,6 @@ namespace UnityEngine
         public T GetComponentInChildren<T>(bool includeInactive = false) => gameObject.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => gameObject.GetComponentsInChildren<T>(includeInactive);
         public T GetComponentInParent<T>(bool includeInactive = false) => gameObject.GetComponentInParent<T>(includeInactive);
-        public bool CompareTag(string t) => gameObject.CompareTag(t);
 
         internal override void DestroyNow()
         {
@@ -296,7 +287,7 @@ namespace UnityEngine
     public class Behaviour : Component
     {
         internal bool enabledValue = true;
-        internal bool awoken, started, live, onEnableSent;
+        internal bool awoken, started, live;
         public bool enabled
         {
             get => enabledValue;
@@ -338,9 +329,7 @@ namespace UnityEngine
             coroutine.Step(Coroutine.Phase.Update, force: true);
             return coroutine;
         }
-        public void StopCoroutine(Coroutine coroutine) { if (coroutine != null) { coroutine.done = true; coroutines.Remove(coroutine); } }
         public void StopAllCoroutines() { foreach (var c in coroutines) c.done = true; coroutines.Clear(); }
-        public static void print(object message) => Console.WriteLine(message);
     }
 
     public class Transform : Component, IEnumerable
@@ -353,8 +342,6 @@ namespace UnityEngine
 
         public Transform parent { get => parentValue; set => SetParent(value, true); }
         public Transform root { get { Transform t = this; while (t.parentValue is not null) t = t.parentValue; return t; } }
-        public int childCount => children.Count;
-        public Transform GetChild(int index) => children[index];
         public IEnumerator GetEnumerator() => children.ToList().GetEnumerator();
 
         public void SetParent(Transform newParent) => SetParent(newParent, true);
@@ -395,9 +382,7 @@ namespace UnityEngine
         }
         public Vector3 lossyScale => parentValue is null ? localScale : Vector3.Scale(parentValue.lossyScale, localScale);
         public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
-        public Vector3 localEulerAngles { get => localRotation.eulerAngles; set => localRotation = Quaternion.Euler(value); }
         public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
-        public Vector3 up => rotation * Vector3.up;
         public Vector3 right => rotation * Vector3.right;
 
         public void SetPositionAndRotation(Vector3 p, Quaternion r) { position = p; rotation = r; }
@@ -405,9 +390,6 @@ namespace UnityEngine
         public Vector3 TransformPoint(Vector3 p) => localToWorldMatrix.MultiplyPoint3x4(p);
         public Vector3 InverseTransformPoint(Vector3 p) => worldToLocalMatrix.MultiplyPoint3x4(p);
         public Vector3 TransformDirection(Vector3 d) => rotation * d;
-        public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
-        public Vector3 TransformVector(Vector3 v) => localToWorldMatrix.MultiplyVector(v);
-        public Vector3 InverseTransformVector(Vector3 v) => worldToLocalMatrix.MultiplyVector(v);
         public void Rotate(float x, float y, float z, Space relativeTo = Space.Self)
         {
             Quaternion turn = Quaternion.Euler(x, y, z);
@@ -415,8 +397,6 @@ namespace UnityEngine
             else rotation = turn * rotation;
         }
         public void Rotate(Vector3 euler, Space relativeTo = Space.Self) => Rotate(euler.x, euler.y, euler.z, relativeTo);
-        public void Translate(Vector3 t) => position += rotation * t;
-        public void LookAt(Vector3 worldPosition) => rotation = Quaternion.LookRotation(worldPosition - position);
         public bool IsChildOf(Transform other)
         {
             for (Transform t = this; t is not null; t = t.parentValue) if (t == other) return true;
@@ -428,8 +408,6 @@ namespace UnityEngine
 
     public static class Debug
     {
-        public static void Log(object message) => Console.WriteLine(message);
-        public static void LogWarning(object message) => Console.WriteLine(message);
         public static void LogError(object message) => Console.WriteLine(message);
     }
 

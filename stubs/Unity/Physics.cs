@@ -9,7 +9,6 @@ using System.Linq;
 namespace UnityEngine
 {
     public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
-    public enum ForceMode { Force, Acceleration, Impulse, VelocityChange }
 
     public struct LayerMask
     {
@@ -25,7 +24,6 @@ namespace UnityEngine
         public static implicit operator int(LayerMask m) => m.mask;
         public static implicit operator LayerMask(int i) => new() { mask = i };
         public static int NameToLayer(string layerName) => string.IsNullOrEmpty(layerName) ? -1 : Array.IndexOf(Names, layerName);
-        public static string LayerToName(int layer) => layer >= 0 && layer < Names.Length ? Names[layer] : "";
         public static int GetMask(params string[] layerNames)
         {
             int result = 0;
@@ -48,17 +46,10 @@ namespace UnityEngine
     {
         public float mass = 1f;
         public bool isKinematic;
-        public bool useGravity = true;
-        public float drag, angularDrag;
         public Vector3 linearVelocity { get; set; }
-        public Vector3 velocity { get => linearVelocity; set => linearVelocity = value; }
         public Vector3 angularVelocity { get; set; }
         public Vector3 position { get => transform.position; set => transform.position = value; }
         public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
-        public void MovePosition(Vector3 p) => transform.position = p;
-        public void MoveRotation(Quaternion r) => transform.rotation = r;
-        public void AddForce(Vector3 force, ForceMode mode = ForceMode.Force)
-        { if (!isKinematic && (mode == ForceMode.Impulse || mode == ForceMode.VelocityChange)) linearVelocity += mode == ForceMode.Impulse ? force / mass : force; }
     }
 
     public abstract class Collider : Component
@@ -130,7 +121,6 @@ namespace UnityEngine
             Vector3 clamped = new(Mathf.Clamp(local.x, box.min.x, box.max.x), Mathf.Clamp(local.y, box.min.y, box.max.y), Mathf.Clamp(local.z, box.min.z, box.max.z));
             return transform.TransformPoint(clamped);
         }
-        public Vector3 ClosestPointOnBounds(Vector3 position) => ClosestPoint(position);
     }
 
     public class BoxCollider : Collider
@@ -184,7 +174,6 @@ namespace UnityEngine
     public class MeshCollider : Collider
     {
         public Mesh sharedMesh;
-        public bool convex;
         // Taken by its mesh's bounds.
         internal override Bounds LocalBounds() => sharedMesh ? sharedMesh.bounds : new Bounds(Vector3.zero, Vector3.zero);
     }

@@ -17,7 +17,6 @@ namespace UnityEngine
 
     public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Plane, Quad }
     public enum LightType { Spot, Directional, Point, Area }
-    public enum LightShadows { None, Hard, Soft }
     public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
 
     public class Shader : Object
@@ -58,10 +57,7 @@ namespace UnityEngine
         public void SetColor(string property, Color value) => values[property] = value;
         public Color GetColor(string property) => values.TryGetValue(property, out object c) ? (Color)c : Color.white;
         public void SetFloat(string property, float value) => values[property] = value;
-        public float GetFloat(string property) => values.TryGetValue(property, out object f) ? (float)f : 0f;
         public void EnableKeyword(string keyword) => keywords.Add(keyword);
-        public void DisableKeyword(string keyword) => keywords.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => keywords.Contains(keyword);
     }
 
     public class Texture : Object
@@ -83,7 +79,6 @@ namespace UnityEngine
             if (!readable) throw new InvalidOperationException("Texture is not readable.");
             pixels[y * width + x] = color;
         }
-        public Color GetPixel(int x, int y) => pixels[y * width + x];
         public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false) { if (makeNoLongerReadable) readable = false; }
     }
 
@@ -94,21 +89,11 @@ namespace UnityEngine
         public Bounds bounds { get; set; }
         public Vector3[] vertices { get => vertexArray; set { vertexArray = value; } }
         public int[] triangles { get => triangleArray; set => triangleArray = value; }
-        public Vector3[] normals { get; private set; } = Array.Empty<Vector3>();
         public void SetVertices(List<Vector3> list) => vertexArray = list.ToArray();
         public void SetTriangles(List<int> list, int submesh) => triangleArray = list.ToArray();
         public void SetTriangles(int[] list, int submesh) => triangleArray = list.ToArray();
-        public void RecalculateNormals()
-        {
-            var result = new Vector3[vertexArray.Length];
-            for (int i = 0; i + 2 < triangleArray.Length; i += 3)
-            {
-                Vector3 a = vertexArray[triangleArray[i]], b = vertexArray[triangleArray[i + 1]], c = vertexArray[triangleArray[i + 2]];
-                Vector3 n = Vector3.Cross(b - a, c - a);
-                for (int k = 0; k < 3; k++) result[triangleArray[i + k]] += n;
-            }
-            normals = result.Select(n => n.normalized).ToArray();
-        }
+        // Normals are only drawn, so there is nothing to keep.
+        public void RecalculateNormals() { }
         public void RecalculateBounds()
         {
             if (vertexArray.Length == 0) { bounds = default; return; }
@@ -121,7 +106,6 @@ namespace UnityEngine
     public class MeshFilter : Component
     {
         public Mesh sharedMesh { get; set; }
-        public Mesh mesh { get => sharedMesh; set => sharedMesh = value; }
     }
 
     public class Renderer : Component
@@ -131,16 +115,7 @@ namespace UnityEngine
         public bool enabled { get => enabledValue; set => enabledValue = value; }
         public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
         public bool receiveShadows { get; set; } = true;
-        public bool isVisible => enabledValue && gameObject.activeInHierarchy;
         public Material sharedMaterial { get => materialArray.FirstOrDefault(); set { if (materialArray.Length == 0) materialArray = new Material[1]; materialArray[0] = value; } }
-        public Material[] sharedMaterials { get => materialArray.ToArray(); set => materialArray = value.ToArray(); }
-        // The first access gives this renderer its own copy, as Unity does.
-        private bool ownsMaterial;
-        public Material material
-        {
-            get { if (!ownsMaterial && sharedMaterial) { sharedMaterial = new Material(sharedMaterial); ownsMaterial = true; } return sharedMaterial; }
-            set => sharedMaterial = value;
-        }
     }
     public class MeshRenderer : Renderer { }
     public class SkinnedMeshRenderer : Renderer { }
@@ -150,13 +125,7 @@ namespace UnityEngine
         private Vector3[] points = new Vector3[2];
         public int positionCount { get => points.Length; set => Array.Resize(ref points, value); }
         public float widthMultiplier { get; set; } = 1f;
-        public float startWidth { get; set; } = 1f;
-        public float endWidth { get; set; } = 1f;
-        public Color startColor { get; set; } = Color.white;
-        public Color endColor { get; set; } = Color.white;
-        public bool useWorldSpace { get; set; } = true;
         public void SetPosition(int index, Vector3 position) => points[index] = position;
-        public Vector3 GetPosition(int index) => points[index];
     }
 
     public class Light : Behaviour
@@ -165,17 +134,15 @@ namespace UnityEngine
         public Color color = Color.white;
         public float range = 10f;
         public float intensity = 1f;
-        public LightShadows shadows;
     }
 
     public class Camera : Behaviour
     {
         public float fieldOfView = 60f;
         public float aspect = 16f / 9f;
-        public float nearClipPlane = 0.01f;
         // The enabled camera tagged MainCamera.
         public static Camera main => Object.FindObjectsByType<Camera>(FindObjectsSortMode.InstanceID)
-            .FirstOrDefault(c => c.enabled && c.CompareTag("MainCamera"));
+            .FirstOrDefault(c => c.enabled && c.gameObject.CompareTag("MainCamera"));
         public Ray ViewportPointToRay(Vector3 position)
         {
             float tan = MathF.Tan(fieldOfView * 0.5f * Mathf.Deg2Rad);
