@@ -45,8 +45,6 @@ public sealed partial class Host
         """;
     private static readonly AccessTools.FieldRef<ItemAttributes, string> Prompt = AccessTools.FieldRefAccess<ItemAttributes, string>("promptName");
     private static readonly AccessTools.FieldRef<ItemAttributes, int> ShopValue = AccessTools.FieldRefAccess<ItemAttributes, int>("value");
-    private static readonly AccessTools.FieldRef<ValuableObject, float> Dollars = AccessTools.FieldRefAccess<ValuableObject, float>("dollarValueCurrent");
-    private static readonly AccessTools.FieldRef<EnemyHealth, bool> EnemyDead = AccessTools.FieldRefAccess<EnemyHealth, bool>("dead");
     private Vector2 mouseDelta;
     private readonly HashSet<InputKey> inputs = new();
 
@@ -230,10 +228,10 @@ public sealed partial class Host
     {
         GameObject go = view.gameObject;
         string text = $"{view.ViewID} {go.name} at {Format(go.transform.position)}";
-        if (go.TryGetComponent(out ValuableObject valuable)) text += $" value ${Dollars(valuable):0}";
+        if (go.TryGetComponent(out ValuableObject valuable)) text += $" value ${InfinityStones.InfinityStonesPlugin.ValuableAmount(valuable):0}";
         if (go.TryGetComponent(out ItemAttributes item) && ShopValue(item) > 0) text += $" price ${ShopValue(item)}K";
         if (go.TryGetComponent(out PlayerHealth health)) text += $" health {health.health}/{health.maxHealth}";
-        if (go.TryGetComponent(out EnemyHealth enemy)) text += $" health {enemy.health}" + (EnemyDead(enemy) ? " (dead)" : "");
+        if (go.TryGetComponent(out EnemyHealth enemy)) text += $" health {enemy.health}" + (InfinityStones.PowerBeam.EnemyDead(enemy) ? " (dead)" : "");
         if (go.TryGetComponent(out Enemy e) && e.freezeTimer > 0f) text += $" frozen {e.freezeTimer:0.#} s";
         if (go.TryGetComponent(out PlayerAvatar avatar) && avatar.concealTimer > 0f) text += $" concealed {avatar.concealTimer:0.#} s";
         if (go.TryGetComponent(out InfinityStones.Gauntlet gauntlet))

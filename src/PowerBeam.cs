@@ -31,7 +31,7 @@ namespace InfinityStones
         /// FixedUpdate and Update by hand because PrepareVisuals disables that component, so Unity
         /// never runs them.
         /// </summary>
-        private static readonly AccessTools.FieldRef<EnemyHealth, bool> EnemyDead =
+        internal static readonly AccessTools.FieldRef<EnemyHealth, bool> EnemyDead =
             AccessTools.FieldRefAccess<EnemyHealth, bool>("dead");
         private static readonly AccessTools.FieldRef<EnemyRigidbody, Enemy> RigidbodyEnemy =
             AccessTools.FieldRefAccess<EnemyRigidbody, Enemy>("enemy");

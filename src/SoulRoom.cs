@@ -384,7 +384,7 @@ sealed class SoulRoom : MonoBehaviour
         return Mathf.Abs(local.x) < 5.25f && Mathf.Abs(local.z) < 7.2f && local.y >= -.5f && local.y < 4;
     }
 
-    static bool Alive(PlayerAvatar player) => player && player.isActiveAndEnabled && !InfinityStonesPlugin.IsDisabled(player) && !PlayerDead(player);
+    internal static bool Alive(PlayerAvatar player) => player && player.isActiveAndEnabled && !InfinityStonesPlugin.IsDisabled(player) && !PlayerDead(player);
 
     /// <summary>
     /// Counts living players anywhere in the level, not just in the chamber.

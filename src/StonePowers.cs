@@ -16,10 +16,6 @@ internal static class StonePowers
         AccessTools.FieldRefAccess<PlayerHealth, int>("health");
     private static readonly AccessTools.FieldRef<PlayerHealth, int> MaxHealth =
         AccessTools.FieldRefAccess<PlayerHealth, int>("maxHealth");
-    private static readonly AccessTools.FieldRef<PlayerAvatar, bool> PlayerDead =
-        AccessTools.FieldRefAccess<PlayerAvatar, bool>("deadSet");
-    private static readonly AccessTools.FieldRef<EnemyHealth, bool> EnemyDead =
-        AccessTools.FieldRefAccess<EnemyHealth, bool>("dead");
 
     internal static bool Cast(int index, Vector3 center, float range, PlayerAvatar player, PhysGrabObject gauntlet)
     {
@@ -68,12 +64,11 @@ internal static class StonePowers
     }
 
     private static IEnumerable<PlayerAvatar> Players(Vector3 center, float range) =>
-        GameDirector.instance.PlayerList.Where(p => p && p.isActiveAndEnabled && !InfinityStonesPlugin.IsDisabled(p)
-            && !PlayerDead(p) && InRange(p.transform.position, center, range));
+        GameDirector.instance.PlayerList.Where(p => SoulRoom.Alive(p) && InRange(p.transform.position, center, range));
 
     private static IEnumerable<Enemy> Enemies(Vector3 center, float range) =>
         Object.FindObjectsByType<Enemy>(FindObjectsSortMode.None).Where(enemy =>
-            enemy.TryGetComponent(out EnemyHealth health) && !EnemyDead(health) && InRange(enemy.transform.position, center, range));
+            enemy.TryGetComponent(out EnemyHealth health) && !PowerBeam.EnemyDead(health) && InRange(enemy.transform.position, center, range));
 
     private static bool InRange(Vector3 position, Vector3 center, float range) =>
         (position - center).sqrMagnitude <= range * range;
