@@ -312,6 +312,6 @@ public sealed partial class Host
         PhysGrabObject held = player ? InfinityStones.InfinityStonesPlugin.HeldObject(player) : null;
         yield return (Client(PhotonNetwork.LocalPlayer) + "prompt", held && held.TryGetComponent(out ItemAttributes attributes) ? Prompt(attributes) ?? "" : "");
         yield return (Client(PhotonNetwork.LocalPlayer) + "expression wheel", InputManager.instance && !InputManager.instance.expressionWheelAllowed ? "blocked" : "");
-        yield return (Client(PhotonNetwork.LocalPlayer) + "gui", string.Join(" | ", GUI.Drawn.Select(d => d.Text.Replace("\n", " "))));
+        yield return (Client(PhotonNetwork.LocalPlayer) + "gui", string.Join(" | ", GUI.Drawn.Where(d => d.Client == null || d.Client == PhotonNetwork.LocalPlayer).Select(d => d.Text.Replace("\n", " "))));
     }
 }

@@ -161,11 +161,11 @@ public class ItemAttributes : MonoBehaviour
         }
     }
 
-    /// <summary>An item that is not on sale in the shop is an owned item: it is counted as
-    /// purchased and gets its instance name in the StatsManager.</summary>
+    /// <summary>An item that is not on sale in the shop is an owned item: the host counts it as
+    /// purchased and gives it its instance name in the StatsManager.</summary>
     private void Start()
     {
-        if (!shopItem && string.IsNullOrEmpty(instanceName) && item && StatsManager.instance)
+        if (!shopItem && string.IsNullOrEmpty(instanceName) && item && StatsManager.instance && SemiFunc.IsMasterClientOrSingleplayer())
             instanceName = StatsManager.instance.ItemPurchase(item);
     }
 

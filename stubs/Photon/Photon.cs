@@ -57,6 +57,8 @@ namespace Photon.Pun
             LocalPlayer = players[0];
             Buffered.Clear();
             ClientState.Reset(LocalPlayer);
+            Engine.CurrentClient = () => InRoom ? LocalPlayer : null;
+            Engine.RunAsClient = (client, action) => RunAs((Player)client, action);
             Engine.RunOnClients = (behaviour, message) =>
             {
                 if (!InRoom || !ClientState.Tracked(behaviour)) return false;

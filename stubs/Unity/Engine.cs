@@ -78,9 +78,19 @@ namespace UnityEngine
         /// </summary>
         public static Func<Behaviour, Action, bool> RunOnClients;
 
+        /// <summary>Hook for the networking stand-in: the client whose code runs now (null outside a room).</summary>
+        public static Func<object> CurrentClient;
+
+        /// <summary>Hook for the networking stand-in: runs the action as that client.</summary>
+        public static Action<object, Action> RunAsClient;
+
+        // A behaviour that a client's code made runs on that client; one made outside a room runs
+        // on whichever client this frame is.
         private static void Frame(Behaviour b, string message)
         {
-            if (RunOnClients == null || !RunOnClients(b, () => Send(b, message))) Send(b, message);
+            if (RunOnClients != null && RunOnClients(b, () => Send(b, message))) return;
+            if (b.owner != null && RunAsClient != null) RunAsClient(b.owner, () => Send(b, message));
+            else Send(b, message);
         }
 
         internal static void Register(GameObject go) => objects.Add(go);

@@ -47,14 +47,15 @@ namespace UnityEngine
 
     public static class GUI
     {
-        /// <summary>What this frame's Repaint pass drew: rectangle, text and colour.</summary>
-        public static readonly List<(Rect Rect, string Text, Color Color)> Drawn = new();
+        /// <summary>What this frame's Repaint pass drew: rectangle, text, colour and the client that drew it.</summary>
+        public static readonly List<(Rect Rect, string Text, Color Color, object Client)> Drawn = new();
         public static GUISkin skin { get; } = new();
         public static Color color { get; set; } = Color.white;
         internal static void BeginFrame() { Drawn.Clear(); color = Color.white; }
         private static void Record(Rect rect, string text, GUIStyle style)
         {
-            if (Event.current?.type == EventType.Repaint) Drawn.Add((rect, text ?? "", color * (style?.normal.textColor ?? Color.white)));
+            if (Event.current?.type == EventType.Repaint)
+                Drawn.Add((rect, text ?? "", color * (style?.normal.textColor ?? Color.white), Engine.CurrentClient?.Invoke()));
         }
         public static void Box(Rect position, string text) => Record(position, text, skin.box);
         public static void Box(Rect position, string text, GUIStyle style) => Record(position, text, style);
