@@ -102,7 +102,7 @@ namespace UnityEngine
                  && type != typeof(Behaviour) && type != typeof(MonoBehaviour); type = type.BaseType)
                 foreach (FieldInfo field in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 {
-                    if (!all && (field.IsInitOnly || field.IsNotSerialized || !(field.IsPublic || field.IsDefined(typeof(SerializeField)))))
+                    if (!all && (field.IsInitOnly || field.IsDefined(typeof(NonSerializedAttribute)) || !(field.IsPublic || field.IsDefined(typeof(SerializeField)))))
                         continue;
                     field.SetValue(to, Remap(field.GetValue(from), map));
                 }
