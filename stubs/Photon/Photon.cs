@@ -91,11 +91,12 @@ namespace Photon.Pun
     {
         private static readonly Dictionary<Type, FieldInfo[]> fieldsOf = new();
         private static readonly List<(MonoBehaviour Behaviour, object[] Spawned, Dictionary<Player, object[]> Clients)> tracked = new();
+        private static readonly HashSet<Behaviour> trackedSet = new();
         private static Player shown;
 
-        internal static void Reset(Player host) { tracked.Clear(); shown = host; }
+        internal static void Reset(Player host) { tracked.Clear(); trackedSet.Clear(); shown = host; }
 
-        internal static bool Tracked(Behaviour behaviour) => tracked.Any(t => t.Behaviour == (object)behaviour);
+        internal static bool Tracked(Behaviour behaviour) => trackedSet.Contains(behaviour);
 
         private static FieldInfo[] Fields(Type type)
         {
@@ -120,7 +121,7 @@ namespace Photon.Pun
         internal static void Track(PhotonView view)
         {
             foreach (MonoBehaviour b in view.GetComponents<MonoBehaviour>())
-                if (b is not PhotonView && Fields(b.GetType()) != null && !Tracked(b))
+                if (b is not PhotonView && Fields(b.GetType()) != null && trackedSet.Add(b))
                     tracked.Add((b, Read(b), new Dictionary<Player, object[]>()));
         }
 
@@ -128,7 +129,7 @@ namespace Photon.Pun
         internal static void Show(Player player)
         {
             if (player == null || player == shown) return;
-            tracked.RemoveAll(t => !t.Behaviour);
+            tracked.RemoveAll(t => !t.Behaviour && trackedSet.Remove(t.Behaviour));
             foreach (var (behaviour, spawned, clients) in tracked)
             {
                 if (shown != null) clients[shown] = Read(behaviour);

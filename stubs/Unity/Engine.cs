@@ -124,7 +124,13 @@ namespace UnityEngine
             }
         }
 
-        private static int Order(Behaviour b) => b.GetType().GetCustomAttribute<DefaultExecutionOrder>()?.order ?? 0;
+        private static readonly Dictionary<Type, int> orders = new();
+        private static int Order(Behaviour b)
+        {
+            Type type = b.GetType();
+            if (!orders.TryGetValue(type, out int order)) orders[type] = order = type.GetCustomAttribute<DefaultExecutionOrder>()?.order ?? 0;
+            return order;
+        }
 
         private static List<Behaviour> Running()
         {
