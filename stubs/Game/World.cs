@@ -80,6 +80,8 @@ public static class GameWorld
             Item item = prefabs[path].GetComponent<ItemAttributes>().item;
             statsManager.itemDictionary[item.name] = item;
         }
+        // Every client has the run's managers: they run on whichever client the frame is.
+        foreach (Behaviour manager in managers.GetComponents<Behaviour>()) manager.owner = null;
         managers.SetActive(true);
         return run;
     }

@@ -289,7 +289,7 @@ namespace UnityEngine
         internal bool enabledValue = true;
         internal bool awoken, started, live;
         // The client whose code made this behaviour, if any.
-        internal readonly object owner = Engine.CurrentClient?.Invoke();
+        internal object owner = Engine.CurrentClient?.Invoke();
         public bool enabled
         {
             get => enabledValue;
