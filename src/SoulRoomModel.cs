@@ -179,10 +179,10 @@ internal sealed class SoulRoomModel
             texture.Apply(false, true); banded.mainTexture = texture;
         }
         else if (banded.HasProperty("_Color")) banded.color = new(.41f, .19f, .18f);
-        Part(room, "Copper horizon", PrimitiveType.Cylinder, new(0f, 2.16f, 7.13f), new(10.45f, 4.3f, 1f), banded);
+        Part(room, "Copper horizon", PrimitiveType.Quad, new(0f, 2.16f, 7.13f), new(10.45f, 4.3f, 1f), banded);
         // It continues along the side walls.
         foreach (int side in new[] { -1, 1 })
-            Part(room, "Horizon side", PrimitiveType.Cylinder, new(5.14f * side, 2.16f, .025f), new(14.2f, 4.3f, 1f), banded).localRotation = Quaternion.Euler(0f, side * 90f, 0f);
+            Part(room, "Horizon side", PrimitiveType.Quad, new(5.14f * side, 2.16f, .025f), new(14.2f, 4.3f, 1f), banded).localRotation = Quaternion.Euler(0f, side * 90f, 0f);
         // A sphere flattened to .014 in y becomes a disc; turning it 90° about x makes it face
         // along z into the room.
         var horizontalDisc = Quaternion.Euler(90f, 0f, 0f);

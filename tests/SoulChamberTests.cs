@@ -1,4 +1,5 @@
 using System.Text.RegularExpressions;
+using UnityEngine;
 
 namespace InfinityStones.Tests;
 
@@ -18,6 +19,26 @@ public sealed class SoulChamberTests : IDisposable
         string output = game.Run(Chamber.Append("list Soul").ToArray());
         Assert.Contains("Planned the Soul Chamber in a Manor dead end.", output);
         Assert.Contains("Module - Soul Chamber at (0, 0, 56)", output);
+    }
+
+    [Fact]
+    public void TheHorizonBandsHangFlatBetweenTheFloorAndTheSkyBehindTheEclipse()
+    {
+        Transform room = SoulRoomModel.BuildConnected(new GameObject("Dead end").transform);
+        Transform[] bands = room.GetComponentsInChildren<Transform>(true).Where(t => t.name is "Copper horizon" or "Horizon side").ToArray();
+        Assert.Equal(3, bands.Length);
+        foreach (Transform band in bands)
+        {
+            Bounds mesh = band.GetComponent<MeshFilter>().sharedMesh.bounds;
+            for (int corner = 0; corner < 8; corner++)
+            {
+                Vector3 at = band.TransformPoint(new Vector3(corner % 2 == 0 ? mesh.min.x : mesh.max.x,
+                    corner / 2 % 2 == 0 ? mesh.min.y : mesh.max.y, corner / 4 == 0 ? mesh.min.z : mesh.max.z));
+                // The floor's top is at -.06 and the sealed sky's underside at 4.35; the eclipse discs stand at z 7.06.
+                Assert.InRange(at.y, -.06f, 4.35f);
+                if (band.name == "Copper horizon") Assert.True(at.z >= 7.06f, $"{band.name} reaches z {at.z}");
+            }
+        }
     }
 
     [Fact]
