@@ -31,11 +31,11 @@ internal static class Content {
     /// </summary>
     internal static void Register() {
         if (ShopItem) return;
-        GameObject? gun      = Resources.Load<GameObject>("Items/Item Health Pack Medium");
-        GameObject? gemSource = Resources.Load<GameObject>(StoneTemplatePath);
+        GameObject? itemSource = Resources.Load<GameObject>("Items/Item Health Pack Medium");
+        GameObject? gemSource  = Resources.Load<GameObject>(StoneTemplatePath);
         // Fails before any object is created if either template asset cannot be loaded.
-        if (!gun || !gemSource) throw new InvalidOperationException(
-            $"Infinity Stones templates are unavailable (shop item: {gun}, valuable: {gemSource}).");
+        if (!itemSource || !gemSource) throw new InvalidOperationException(
+            $"Infinity Stones templates are unavailable (shop item: {itemSource}, valuable: {gemSource}).");
         // Reuse the laser gun's initial crack sound for the power beam.
         GameObject? laser = Resources.Load<GameObject>("Items/Item Gun Laser");
         // The sound is optional, and PowerBeamSound stays null when the laser item or component is
@@ -52,8 +52,8 @@ internal static class Content {
         templates.SetActive(false);
         UnityEngine.Object.DontDestroyOnLoad(templates);
         try {
-            Models models = new(gun);
-            ItemAttributes gauntlet = CreateGauntlet(gun, templates.transform, models);
+            Models models = new(itemSource);
+            ItemAttributes gauntlet = CreateGauntlet(itemSource, templates.transform, models);
             ValuableObject[] stones = StoneDefinition.All.Select(stone => CreateStone(gemSource, templates.transform, models, stone)).ToArray();
 
             // A rejected gauntlet aborts the whole registration. A rejected stone is only logged

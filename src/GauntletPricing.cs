@@ -60,13 +60,13 @@ internal static class GauntletPricing
     {
         var item = Content.ShopItem;
         if (!item) return;
-        var fullValue = item.value.valueMin;
-        var displayedValue = ConfiguredBaseValue();
+        var oldValue = item.value.valueMin;
+        var newValue = ConfiguredBaseValue();
         // Nothing changes when the configured value already matches. Min and max both take the new
         // value, so any later random draw can only produce that value.
-        if (fullValue == displayedValue) return;
-        item.value.valueMin = displayedValue;
-        item.value.valueMax = displayedValue;
+        if (oldValue == newValue) return;
+        item.value.valueMin = newValue;
+        item.value.valueMax = newValue;
 
         var shopManager = ShopManager.instance;
         // Listed items are repriced only by the host or in singleplayer, and only during a shop
@@ -76,8 +76,8 @@ internal static class GauntletPricing
         var multiplier = ShopMultiplier(shopManager);
         // ShopValue counts in thousands with a minimum of 1. Base 1250 with multiplier 4 gives
         // 5000, so 5; base 200 with multiplier 2 gives 400, which is raised to 1000, so 1.
-        var oldCost = ShopValue(fullValue, multiplier);
-        var newCost = ShopValue(displayedValue, multiplier);
+        var oldCost = ShopValue(oldValue, multiplier);
+        var newCost = ShopValue(newValue, multiplier);
         if (oldCost == newCost) return;
 
         var activeShoppingList = ShoppingList(shopManager);

@@ -70,12 +70,12 @@ namespace InfinityStones {
                 && !level.Generated && SemiFunc.RunIsLevel(level.Level)) {
                 var loot = LootByLevel.GetValue(level, CreateLootPlan);
                 if (!loot.Finished) {
-                    PrefabRef equipment;
+                    PrefabRef stone;
                     // Peeked, not dequeued: the postfix removes the stone only once a spawn is
                     // confirmed. __state tells it which stone was tried.
-                    if (loot.PendingStones.TryPeek(out equipment)) {
-                        __state = equipment;
-                        _valuable = loot.WorldPrefab(equipment);
+                    if (loot.PendingStones.TryPeek(out stone)) {
+                        __state = stone;
+                        _valuable = loot.WorldPrefab(stone);
                         return;
                     }
                 }

@@ -13,7 +13,7 @@ internal sealed class Models
     private readonly Material leather;
     private readonly Material empty;
     private readonly Mesh bevel;
-    private readonly Mesh[] crystals;
+    private readonly Mesh[] crystalMeshes;
 
     /// <summary>
     /// Falls back to the shader of the first material found under source. First throws when no
@@ -27,13 +27,13 @@ internal sealed class Models
         brass = Material(shader, new Color32(0x7d, 0x4b, 0x1d, 0xff), .7f);
         leather = Material(shader, new Color32(0x30, 0x1f, 0x22, 0xff), 0f);
         empty = Material(shader, new Color32(0x1c, 0x17, 0x25, 0xff), .15f);
-        // Crystals and crystals follow StoneDefinition.All order and are indexed by (int)Kind, so
+        // Crystals and crystalMeshes follow StoneDefinition.All order and are indexed by (int)Kind, so
         // the enum order must match that list.
         Crystals = StoneDefinition.All.Select(s => Material(shader, s.Color, .24f, true)).ToArray();
         // Armor uses a fixed eight-point chamfered outline, so its side count must be 8 and the
         // width is ignored.
         bevel = CutMesh(8, 1f, true);
-        crystals = StoneDefinition.All.Select(s => CutMesh(s.Sides, s.Width, false)).ToArray();
+        crystalMeshes = StoneDefinition.All.Select(s => CutMesh(s.Sides, s.Width, false)).ToArray();
     }
 
     internal Material[] Crystals { get; }
@@ -41,7 +41,7 @@ internal sealed class Models
     internal GameObject LooseStone(Transform root, StoneDefinition stone)
     {
         int index = (int)stone.Kind;
-        GameObject stoneObject = AddPart(root, stone.Name, crystals[index], Crystals[index],
+        GameObject stoneObject = AddPart(root, stone.Name, crystalMeshes[index], Crystals[index],
             Vector3.zero, new Vector3(.9f, .91f, .92f),
             Quaternion.Euler(0f, 19f * index, 0f)).gameObject;
         return stoneObject;
@@ -111,7 +111,7 @@ internal sealed class Models
             int index = (int)kind;
             // The bezel sits 0.043 below the gem and is 28% wider and 24% deeper.
             AddArmor(root, $"{kind} bezel", brass, position - Vector3.up * .043f, new Vector3(width * 1.28f, .12f, depth * 1.24f), yaw);
-            gems[index] = AddPart(root, StoneDefinition.All[index].Name, crystals[index], empty, position,
+            gems[index] = AddPart(root, StoneDefinition.All[index].Name, crystalMeshes[index], empty, position,
                 new Vector3(width, .155f, depth), Quaternion.Euler(0f, yaw, 0f));
         }
         AddSocket(StoneKind.Power, new Vector3(-.27f, .455f, .254f), .142f, .161f, -11f);

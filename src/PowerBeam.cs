@@ -196,9 +196,9 @@ namespace InfinityStones
         /// </summary>
         private Ray AimFromSocket(Ray cursor, Vector3 muzzle, out float length)
         {
-            Vector3 originCommand = muzzle - cursor.origin;
-            float along = Vector3.Dot(originCommand, cursor.direction);
-            float offsetSquared = Mathf.Max(0f, originCommand.sqrMagnitude - along * along);
+            Vector3 toMuzzle = muzzle - cursor.origin;
+            float along = Vector3.Dot(toMuzzle, cursor.direction);
+            float offsetSquared = Mathf.Max(0f, toMuzzle.sqrMagnitude - along * along);
             float cursorRange = Mathf.Max(0.015f, along + Mathf.Sqrt(Mathf.Max(0f, range * range - offsetSquared)));
             RaycastHit target;
             Vector3 targetPoint = (TryClosestHit(cursor, cursorRange, 0f, out target, out EnemyHealth _) ? target.point : cursor.GetPoint(cursorRange)) - muzzle;

@@ -21,7 +21,7 @@ namespace InfinityStones
         /// One roll per LevelGenerator, made lazily on first lookup. The weak table drops the entry
         /// together with the generator.
         /// </summary>
-        private static readonly ConditionalWeakTable<LevelGenerator, RoomRoll> Missions = new ConditionalWeakTable<LevelGenerator, RoomRoll>();
+        private static readonly ConditionalWeakTable<LevelGenerator, RoomRoll> RollByLevel = new ConditionalWeakTable<LevelGenerator, RoomRoll>();
         private static readonly System.Random Rolls = new System.Random();
         private static PrefabRef prefab;
         internal const string PrefabPath = "InfinityStones/Modules/Soul Chamber";
@@ -39,8 +39,8 @@ namespace InfinityStones
             {
                 return false;
             }
-            RoomRoll mission = Missions.GetValue(level, value => new RoomRoll());
-            return mission.Success && !mission.Placed;
+            RoomRoll roll = RollByLevel.GetValue(level, value => new RoomRoll());
+            return roll.Success && !roll.Placed;
         }
 
         internal static void Register(Transform templates)
@@ -111,8 +111,8 @@ namespace InfinityStones
             {
                 return;
             }
-            RoomRoll mission = Missions.GetValue(__instance, value => new RoomRoll());
-            if (!mission.Success || mission.Placed)
+            RoomRoll roll = RollByLevel.GetValue(__instance, value => new RoomRoll());
+            if (!roll.Success || roll.Placed)
             {
                 return;
             }
@@ -120,7 +120,7 @@ namespace InfinityStones
             // This relies on PlanModule having just appended its spawn to moduleSpawns, so the
             // last entry is the dead end planned now.
             PlannedPrefab.SetValue(spawns[spawns.Count - 1], prefab);
-            mission.Placed = true;
+            roll.Placed = true;
             InfinityStonesPlugin.Log.LogInfo("Planned the Soul Chamber in a " + __instance.Level.NarrativeName + " dead end.");
         }
 

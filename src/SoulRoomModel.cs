@@ -165,13 +165,13 @@ internal sealed class SoulRoomModel
         {
             // A vertical gradient from dark ridge through fire to dusk, stretched over the wall.
             var texture = new Texture2D(2, 64) { wrapMode = TextureWrapMode.Clamp };
-            var noon = new Color(.19f, .105f, .18f); var fire = new Color(.91f, .435f, .25f); var ridgeFar = new Color(.25f, .105f, .133f);
+            var dusk = new Color(.19f, .105f, .18f); var fire = new Color(.91f, .435f, .25f); var ridgeFar = new Color(.25f, .105f, .133f);
             for (int y = 0; y < texture.height; y++)
             {
                 float a = y / (float)(texture.height - 1);
                 // The bottom third (a < .34) blends ridgeFar into fire, and the rest blends fire
-                // into noon. For example, y 21 gives a ≈ .333, almost pure fire.
-                var c = a < .34f ? Color.Lerp(ridgeFar, fire, a / .34f) : Color.Lerp(fire, noon, (a - .34f) / .66f);
+                // into dusk. For example, y 21 gives a ≈ .333, almost pure fire.
+                var c = a < .34f ? Color.Lerp(ridgeFar, fire, a / .34f) : Color.Lerp(fire, dusk, (a - .34f) / .66f);
                 texture.SetPixel(0, y, c); texture.SetPixel(1, y, c);
             }
             // No mipmaps are built and the pixel copy is released, so the texture cannot be
