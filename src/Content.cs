@@ -124,8 +124,7 @@ internal static class Content {
         // A fresh Value keeps this price apart from the template's preset. Equal min and max give
         // a fixed price.
         clone.value        = ScriptableObject.CreateInstance<Value>();
-        float baseValue = GauntletPricing.ConfiguredBaseValue();
-        clone.value.valueMin = clone.value.valueMax = baseValue;
+        clone.value.valueMin = clone.value.valueMax = GauntletPricing.ConfiguredBaseValue();
         attributes.item    = clone;
         attributes.icon    = null;
         return attributes;
@@ -161,9 +160,8 @@ internal static class Content {
         valuable.status = ValuableObject.Status.Enabled;
         // A fresh preset with equal min and max fixes each stone's value to its configured price.
         valuable.valuePreset = ScriptableObject.CreateInstance<Value>();
-        int value = encased ? ModSettings.Current.EncasedSpaceStonePrice() : ModSettings.Current.StonePrice(stone.Kind);
         valuable.valuePreset.valueMin = valuable.valuePreset.valueMax =
-            value;
+            encased ? ModSettings.Current.EncasedSpaceStonePrice() : ModSettings.Current.StonePrice(stone.Kind);
         valuable.particleColors = new Gradient();
         // Particles fade from the stone colour to 40% of its brightness while staying fully
         // opaque.

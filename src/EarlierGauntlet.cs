@@ -212,7 +212,7 @@ internal sealed class Gauntlet : MonoBehaviour
             || !IsHeldBy(physicsObject, player) && !IsHeldBy(stoneObject, player)) return;
         if (!stone.CanInstall)
         {
-            Reply(recipient, "Break the Space Stone's shell before installing it.", 1);
+            Reply(recipient, SpaceShell.InstallMessage, 1);
             return;
         }
         RoomVolumeCheck extraction = stone.GetComponent<RoomVolumeCheck>();
@@ -394,7 +394,7 @@ internal sealed class Gauntlet : MonoBehaviour
         T best = null;
         // Starts at the squared socket range, the same 1.35 as SocketRange, so only candidates
         // AreClose could accept count. The nearest live one wins.
-        float bestDistance = 1.35f * 1.35f;
+        float bestDistance = SocketRange * SocketRange;
         foreach (T component in FindObjectsByType<T>(FindObjectsSortMode.None))
         {
             float distance = (around.position - component.transform.position).sqrMagnitude;

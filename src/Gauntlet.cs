@@ -259,7 +259,7 @@ internal sealed class Gauntlet : MonoBehaviour
         if (!stone.CanInstall)
         {
             // Colour index 1 tints the reply with that stone's colour.
-            Reply(recipient, "Break the Space Stone's shell before installing it.", 1);
+            Reply(recipient, SpaceShell.InstallMessage, 1);
             return;
         }
         // Evaluate the extraction check now so a stone can never be consumed

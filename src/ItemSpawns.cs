@@ -70,10 +70,9 @@ namespace InfinityStones {
                 && !level.Generated && SemiFunc.RunIsLevel(level.Level)) {
                 var loot = LootByLevel.GetValue(level, CreateLootPlan);
                 if (!loot.Finished) {
-                    PrefabRef stone;
                     // Peeked, not dequeued: the postfix removes the stone only once a spawn is
                     // confirmed. __state tells it which stone was tried.
-                    if (loot.PendingStones.TryPeek(out stone)) {
+                    if (loot.PendingStones.TryPeek(out var stone)) {
                         __state = stone;
                         _valuable = loot.WorldPrefab(stone);
                         return;
@@ -91,15 +90,13 @@ namespace InfinityStones {
         [HarmonyPatch(typeof(ValuableDirector), nameof(ValuableDirector.SpawnValuable))]
         [HarmonyPostfix] private static void MarkStoneSpawned(ValuableObject __result,
             PrefabRef __state, ValuableVolume _volume) {
-            LootSpawns.LevelLoot loot;
-            PrefabRef next;
             // The stone is dequeued only when the result really is a stone and the tried prefab is
             // still at the head of the queue.
             if (__state != null && __result
                 && __result.GetComponent<InfinityStone>()
                 && LevelGenerator.Instance && LootByLevel.TryGetValue(
-                    LevelGenerator.Instance, out loot)
-                && loot.PendingStones.TryPeek(out next) && next == __state) {
+                    LevelGenerator.Instance, out var loot)
+                && loot.PendingStones.TryPeek(out var next) && next == __state) {
                 loot.PendingStones.Dequeue(); loot.RecordSpawn(_volume.transform.position);
             }
         }

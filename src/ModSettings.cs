@@ -60,12 +60,12 @@ namespace InfinityStones
         /// Slots 0 to 5 are written by Stone at the index (int)kind, and slot 6 holds Infinity
         /// Burst; EnabledAbilityMask uses the same index as its bit position.
         /// </summary>
-        private readonly AbilitySettings[] abilities = new AbilitySettings[7];
+        private readonly AbilitySettings[] abilities = new AbilitySettings[GauntletAbilities.Burst + 1];
         /// <summary>
         /// Indexed by (int)StoneKind, so every StoneKind passed to Stone or StonePrice must convert
         /// to 0 through 5.
         /// </summary>
-        private readonly ConfigEntry<int>[] stonePrices = new ConfigEntry<int>[6];
+        private readonly ConfigEntry<int>[] stonePrices = new ConfigEntry<int>[GauntletAbilities.StoneCount];
         private ModSettings(ConfigFile config, bool swapOldControls, bool upgradeAbilityDefaults, bool lowerCooldownDefaults)
         {
             InsertKey = config.Bind("Controls", "InsertStone", Key.G,
@@ -114,7 +114,7 @@ namespace InfinityStones
             Stone(config, StoneKind.Mind, 2000, 8f, 40f);
             // Bound after all six stones so it fills the last slot, with an 18 m radius and a 50 s
             // default cooldown.
-            abilities[6] = new AbilitySettings(config, BurstSection, 18f, 50f);
+            abilities[GauntletAbilities.Burst] = new AbilitySettings(config, BurstSection, 18f, 50f);
             // Only cooldowns still equal to a former default are changed, so values the user
             // edited survive.
             if (upgradeAbilityDefaults || lowerCooldownDefaults)

@@ -41,10 +41,9 @@ internal sealed class Models
     internal GameObject LooseStone(Transform root, StoneDefinition stone)
     {
         int index = (int)stone.Kind;
-        GameObject stoneObject = AddPart(root, stone.Name, crystalMeshes[index], Crystals[index],
+        return AddPart(root, stone.Name, crystalMeshes[index], Crystals[index],
             Vector3.zero, new Vector3(.9f, .91f, .92f),
             Quaternion.Euler(0f, 19f * index, 0f)).gameObject;
-        return stoneObject;
     }
 
     internal GameObject SpaceCasing(Transform root)

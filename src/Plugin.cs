@@ -108,7 +108,7 @@ namespace InfinityStones {
                 stoneWheel.Cancel();
                 bool insertStone = IsPressed(ModSettings.Current.InsertKey.Value);
                 if (!insertStone || !held.TryGetComponent(out InfinityStone stone)) return;
-                if (!stone.CanInstall) { Gauntlet.Notify("Break the Space Stone's shell before installing it.", stone.Definition.Color); return; }
+                if (!stone.CanInstall) { Gauntlet.Notify(SpaceShell.InstallMessage, stone.Definition.Color); return; }
                 var nearbyGauntlet = Gauntlet.FindNearbyGauntlet(stone);
                 if (nearbyGauntlet) nearbyGauntlet.RequestInsert(stone);
                 else Gauntlet.Notify("Bring the stone next to an Infinity Gauntlet.", Color.white);

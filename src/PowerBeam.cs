@@ -11,7 +11,6 @@ using Photon.Pun;
 using HarmonyLib;
 using System.Collections.Generic;
 using System;
-using System.Linq.Expressions;
 using UnityEngine;
 
 namespace InfinityStones
@@ -200,8 +199,7 @@ namespace InfinityStones
             float along = Vector3.Dot(toMuzzle, cursor.direction);
             float offsetSquared = Mathf.Max(0f, toMuzzle.sqrMagnitude - along * along);
             float cursorRange = Mathf.Max(0.015f, along + Mathf.Sqrt(Mathf.Max(0f, range * range - offsetSquared)));
-            RaycastHit target;
-            Vector3 targetPoint = (TryClosestHit(cursor, cursorRange, 0f, out target, out EnemyHealth _) ? target.point : cursor.GetPoint(cursorRange)) - muzzle;
+            Vector3 targetPoint = (TryClosestHit(cursor, cursorRange, 0f, out RaycastHit target, out EnemyHealth _) ? target.point : cursor.GetPoint(cursorRange)) - muzzle;
             length = Mathf.Clamp(targetPoint.magnitude, 0.015f, range);
             // A target that coincides with the muzzle falls back to the camera direction.
             return new Ray(muzzle, targetPoint.sqrMagnitude > 0.000001f ? targetPoint.normalized : cursor.direction);

@@ -132,7 +132,7 @@ sealed class SoulRoom : MonoBehaviour
             return;
         }
 
-        bool crossingPit = Mathf.Abs(local.x) <= 1.68f && local.z >= 3.35f && local.z <= 6.85f && local.y >= -2.95f && local.y < 0;
+        bool crossingPit = Mathf.Abs(local.x) <= SoulRoomModel.PitHalfWidth && local.z >= SoulRoomModel.PitNear && local.z <= SoulRoomModel.PitFar && local.y >= -2.95f && local.y < 0;
         // Leaving the pit box forgets the player, so the next fall must start from the ledge
         // again.
         if (!crossingPit)

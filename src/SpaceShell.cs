@@ -127,9 +127,9 @@ internal static class SpaceTravel
     internal static bool TryTeleport(PlayerAvatar player, PhysGrabObject gauntlet)
     {
         var playerTumble = Tumble(player);
-        var body = (bool)playerTumble ? TumbleBody(playerTumble) : null;
+        var body = playerTumble ? TumbleBody(playerTumble) : null;
         // All checks run before any grab is released, so a failed attempt changes nothing.
-        if (!(bool)body || !(bool)body.rb || !(bool)gauntlet.rb || !TryGetDestination(player.transform.position, out var target)) return false;
+        if (!body || !body.rb || !gauntlet.rb || !TryGetDestination(player.transform.position, out var target)) return false;
         var rotation = Quaternion.Euler(0f, player.transform.eulerAngles.y, 0f);
         var viewID = gauntlet.GetComponent<PhotonView>().ViewID;
         // Everyone holding the gauntlet lets go of it for a moment so it can be moved.
