@@ -14,8 +14,8 @@ using Photon.Realtime;
 
 namespace InfinityStones;
 
-// The stuffless socket glove is the ordinary world item; this component turns
-// it into the authentic six-stone build with synchronized activation.
+// The empty socket glove is the ordinary world item; this component turns
+// it into the six-stone gauntlet with synchronized activation.
 internal sealed class Gauntlet : MonoBehaviour
 {
     private const float SocketRange = 1.35f;
@@ -454,7 +454,7 @@ internal sealed class Gauntlet : MonoBehaviour
             AssetManager.instance.soundDeviceTurnOn.Play(center, 1f, 1f, 1f, 1f);
     }
 
-    // Master outcomes go to their requester over PUN; the unchanged SP path stays local.
+    // Master outcomes go to their requester over PUN; a local request is answered here.
     private void Reply(Player player, string message, int colorIndex = -1)
     {
         // A null recipient means the request was local, from the host itself or in singleplayer.
